@@ -1,0 +1,15 @@
+namespace NextUI.Sync.Engine;
+
+/// <summary>Why a sync run was started.</summary>
+public enum SyncLifecycleTrigger
+{
+    /// <summary>
+    /// Member order sets the underlying numbers, so new reasons go at the end.
+    /// </summary>
+    Startup,
+    UserChanged,
+    Periodic,
+    Resume,
+    Background,
+    PageClosing,
+}
