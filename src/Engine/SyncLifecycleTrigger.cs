@@ -7,9 +7,9 @@ public enum SyncLifecycleTrigger
     /// Member order sets the underlying numbers, so new reasons go at the end.
     /// </summary>
     Startup,
-    UserChanged,
-    Periodic,
-    Resume,
-    Background,
-    PageClosing,
+    UserLogin,
+    AutoSyncTimer,
+    AppResume,
+    AppBackground,
+    AppUnload,
 }

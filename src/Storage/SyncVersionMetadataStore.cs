@@ -132,7 +132,6 @@ internal static class SyncVersionMetadataStore
         public SyncRowMetadata ToSyncRowMetadata() =>
             new(
                 checked(new SyncVersion(PhysicalTicks, (ushort)LogicalCounter, (uint)NodeId)),
-                SyncDeleted: !string.IsNullOrWhiteSpace(DeletedAtUtc),
                 SyncDeletedAt: string.IsNullOrWhiteSpace(DeletedAtUtc)
                     ? null
                     : DateTime.Parse(DeletedAtUtc!).ToUniversalTime());
