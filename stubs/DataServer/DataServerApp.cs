@@ -110,8 +110,14 @@ public static class DataServerApp
                 if (hints.Count > 0 || remaining <= TimeSpan.Zero)
                     return Results.Json(new JsonObject { ["hints"] = hints });
 
-                await Task.WhenAny(changed, Task.Delay(remaining, ct));
-                ct.ThrowIfCancellationRequested();
+                try
+                {
+                    await changed.WaitAsync(remaining, ct);
+                }
+                catch (TimeoutException)
+                {
+                    // The bounded wait ended; the next pass answers with no hints.
+                }
             }
         });
 
@@ -131,7 +137,7 @@ public static class DataServerApp
     }
 
     private static string Namespace(JsonNode? value) =>
-        value?.GetValue<string>() is { Length: > 0 } ns && !string.IsNullOrWhiteSpace(ns) ? ns : RowStore.DefaultNamespace;
+        value?.GetValue<string>() is { } ns && !string.IsNullOrWhiteSpace(ns) ? ns : RowStore.DefaultNamespace;
 
     private static JsonObject ToCompact(IReadOnlyList<StoredRow> tableRows)
     {

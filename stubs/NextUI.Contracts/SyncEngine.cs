@@ -31,6 +31,7 @@ public sealed class SyncableAttribute(string key) : Attribute
 {
     public string Key { get; } = key;
 
+    /// <summary>Periodic unless set, as the engine treats a class without the attribute.</summary>
     public SyncStrategy Strategy { get; set; } = SyncStrategy.Periodic;
 }
 

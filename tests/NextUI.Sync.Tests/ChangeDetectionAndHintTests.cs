@@ -88,17 +88,18 @@ public class ChangeDetectionAndHintTests
         using var service = HintService(transport, new CountingEngine(), options =>
         {
             options.RealtimeReconnectInitialDelay = TimeSpan.FromMilliseconds(100);
-            options.RealtimeReconnectMaxDelay = TimeSpan.FromMilliseconds(250);
+            options.RealtimeReconnectMaxDelay = TimeSpan.FromMilliseconds(150);
         });
 
         await service.StartAsync();
-        await Eventually.TrueAsync(() => Task.FromResult(transport.Calls.Count >= 5));
+        await Eventually.TrueAsync(() => Task.FromResult(transport.Calls.Count >= 6));
         await service.StopAsync();
 
+        // Doubling without the cap would make the fifth gap 1.6 s.
         var gaps = transport.Calls.Zip(transport.Calls.Skip(1), (earlier, later) => later - earlier).ToArray();
         Assert.True(gaps[0] >= TimeSpan.FromMilliseconds(90), $"first gap {gaps[0]}");
-        Assert.True(gaps[1] >= TimeSpan.FromMilliseconds(190), $"second gap {gaps[1]}");
-        Assert.True(gaps[3] < TimeSpan.FromMilliseconds(400), $"fourth gap {gaps[3]}");
+        Assert.True(gaps[1] >= TimeSpan.FromMilliseconds(140), $"second gap {gaps[1]}");
+        Assert.True(gaps[4] < TimeSpan.FromMilliseconds(1000), $"fifth gap {gaps[4]}");
     }
 
     private static SyncRealtimeHintService HintService(

@@ -71,15 +71,16 @@ public class PreferenceAndAgentTests
 
         await directory.SaveAsync(new NextUIAgentDefinition { AgentId = "writer.v2" });
         await directory.SaveAsync(new NextUIAgentDefinition { AgentId = "critic" });
+        await directory.SaveAsync(new NextUIAgentDefinition { AgentId = "planner" });
         await directory.DeleteAsync("critic");
         await directory.DeleteAsync("critic");
 
-        Assert.Equal(["writer.v2"], (await directory.ListAsync()).Select(definition => definition.AgentId));
+        Assert.Equal(["planner", "writer.v2"], (await directory.ListAsync()).Select(definition => definition.AgentId));
         Assert.Equal("writer.v2", (await directory.GetAsync("writer.v2"))!.AgentId);
         Assert.Null(await directory.GetAsync("critic"));
         var row = (await (await device.StoreAsync<SyncAgentDefinitionEntity>()).GetAsync("writer_v2"))!;
         Assert.Equal("writer.v2", row.AgentId);
-        Assert.True(changes >= 3);
+        Assert.True(changes >= 4);
         Assert.Empty(fallback.Definitions);
     }
 
