@@ -72,9 +72,8 @@ public sealed class SyncChangeDetector : ISyncChangeDetector
         var changedTables = new List<string>();
         foreach (var (tableName, tableNamespace) in _tables)
         {
-            var syncNamespace = string.IsNullOrWhiteSpace(tableNamespace ?? _options.Namespace)
-                ? DefaultNamespace
-                : tableNamespace ?? _options.Namespace;
+            var configured = tableNamespace ?? _options.Namespace;
+            var syncNamespace = string.IsNullOrWhiteSpace(configured) ? DefaultNamespace : configured;
             if (!cursorsByNamespace.TryGetValue(syncNamespace, out var cursors))
             {
                 cursors = dbContext is null
