@@ -87,7 +87,12 @@ public sealed class Device : IAsyncDisposable
     public async Task<SyncableStore<T>> StoreAsync<T>() where T : SyncableEntity, new() =>
         (await ContextAsync()).GetStore<T>();
 
-    public ValueTask DisposeAsync() => Services.DisposeAsync();
+    public async ValueTask DisposeAsync()
+    {
+        await Services.DisposeAsync();
+        if (Directory.Exists(Folder))
+            Directory.Delete(Folder, recursive: true);
+    }
 
     public static string TempFolder() =>
         Path.Combine(Path.GetTempPath(), "nextui-sync-tests", Guid.NewGuid().ToString("N"));
