@@ -44,7 +44,7 @@ public class DataStoreTests
             legacy.Execute("CREATE TABLE preferences (key TEXT, value TEXT)");
             legacy.Execute("CREATE TABLE identity_storage (key TEXT, value TEXT)");
             legacy.Execute("INSERT INTO preferences VALUES ('theme', 'legacy'), ('language', 'fr')");
-            legacy.Execute("INSERT INTO identity_storage VALUES ('session', 's-1')");
+            legacy.Execute("INSERT INTO identity_storage VALUES ('account', 'a-1')");
         }
 
         await using var services = AppServices(paths);
@@ -52,7 +52,7 @@ public class DataStoreTests
 
         Assert.Equal("newer", store.GetKeyValue("core").Get("theme"));
         Assert.Equal("fr", store.GetKeyValue("core").Get("language"));
-        Assert.Equal("s-1", store.GetKeyValue("identity").Get("session"));
+        Assert.Equal("a-1", store.GetKeyValue("identity").Get("account"));
         Assert.True(File.Exists(legacyPath + ".migrated"));
     }
 
