@@ -49,6 +49,8 @@ public static class DataStoreMigration
                 }
             }
 
+            // Windows can't rename a file that is still open.
+            legacyDb.Close();
             // The rename happens only after both tables are copied. If an archive already exists,
             // the legacy file stays and is read again on the next start.
             var archivePath = legacyPath + ".migrated";
@@ -92,6 +94,8 @@ public static class DataStoreMigration
                 }
             }
 
+            // Windows can't rename a file that is still open.
+            legacyDb.Close();
             var archivePath = legacyPath + ".migrated";
             if (!File.Exists(archivePath))
                 File.Move(legacyPath, archivePath);

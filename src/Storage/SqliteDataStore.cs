@@ -34,7 +34,7 @@ public class SqliteDataStore : IUserDataStore, IAppDataStore
         get
         {
             // If BeginInitialize was called, this blocks until background initialization completes
-            // and rethrows its failure.
+            // and rethrows its failure, except inside its own after-initialize callback.
             EnsureInitialized();
             return _connection ?? throw new InvalidOperationException("Call InitializeAsync() first.");
         }
@@ -45,6 +45,8 @@ public class SqliteDataStore : IUserDataStore, IAppDataStore
     private readonly ConcurrentDictionary<string, SqliteKeyValueStore> _kvStores = new();
     private readonly System.Threading.SemaphoreSlim _initLock = new(1, 1);
     private Task? _initTask;
+    /// <summary>True inside the after-initialize callback, which must not wait on its own task.</summary>
+    private readonly System.Threading.AsyncLocal<bool> _inAfterInitialize = new();
 
     public SqliteDataStore(string dbPath, ISyncClock? syncClock = null)
     {
@@ -177,14 +179,21 @@ public class SqliteDataStore : IUserDataStore, IAppDataStore
             await InitializeAsync().ConfigureAwait(false);
             // The callback runs after every table exists and receives the published connection.
             if (afterInitialize is not null)
+            {
+                _inAfterInitialize.Value = true;
                 await afterInitialize(_connection!).ConfigureAwait(false);
+            }
         });
 
     /// <summary>
     /// Blocks synchronously on the background initialization. It does nothing when BeginInitialize
-    /// was never called.
+    /// was never called, or when the after-initialize callback itself reaches the store.
     /// </summary>
-    private void EnsureInitialized() => _initTask?.GetAwaiter().GetResult();
+    private void EnsureInitialized()
+    {
+        if (!_inAfterInitialize.Value)
+            _initTask?.GetAwaiter().GetResult();
+    }
 
     // Accessors
 

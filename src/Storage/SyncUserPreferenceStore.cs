@@ -146,7 +146,10 @@ public sealed class SyncUserPreferenceStore : IUserPreferenceSyncStore, IUserPre
         var entityId = SyncUserPreferenceEntity.BuildId(slot);
         var entity = await store.GetAsync(entityId).ConfigureAwait(false);
 
-        state.Cache[slot.RecordId] = SyncValueCacheEntry.FromEntity(entity);
+        // Only a slot still missing from the cache is filled: a Set or store change made during the
+        // load left a newer value there than the row read here.
+        if (!state.Cache.TryAdd(slot.RecordId, SyncValueCacheEntry.FromEntity(entity)))
+            return entity;
 
         // No event fires when the row is absent, even if a value was cached before.
         if (notifyIfChanged &&

@@ -286,15 +286,18 @@ public class SyncableStore<T> : ISyncableStore<T> where T : SyncableEntity, new(
             // The clock sees every remote version before any comparison or later local write.
             _syncClock.ObserveRemoteVersion(remoteEntity.SyncVersion);
 
-            var local = await GetAsync(remoteEntity.Id);
-            // A local tombstone still counts as present, so it goes through the version comparison
-            // below rather than being inserted again.
-            if (local == null)
+            // The lookup and the write hold the lock once, so a local save of the same id can't
+            // land between them.
+            var applied = await WithConnectionAsync(async () =>
             {
-                // Remote has entity we don't - insert it.
-                remoteEntity.SyncState = SyncState.Synced;
-                await WithConnectionAsync(async () =>
+                var local = await HydrateSyncVersionAsync(
+                    await _db.Table<T>().FirstOrDefaultAsync(e => e.Id == remoteEntity.Id)).ConfigureAwait(false);
+                // A local tombstone still counts as present, so it goes through the version
+                // comparison below rather than being inserted again.
+                if (local == null)
                 {
+                    // Remote has entity we don't - insert it.
+                    remoteEntity.SyncState = SyncState.Synced;
                     await _db.InsertAsync(remoteEntity);
                     await SyncVersionMetadataStore.UpsertAsync(
                         _db,
@@ -302,15 +305,12 @@ public class SyncableStore<T> : ISyncableStore<T> where T : SyncableEntity, new(
                         remoteEntity.Id,
                         remoteEntity.SyncVersion,
                         remoteEntity.SyncDeletedAt).ConfigureAwait(false);
-                }).ConfigureAwait(false);
-                EntityChanged?.Invoke(remoteEntity);
-            }
-            else if (remoteEntity.SyncVersion >= GetEffectiveSyncVersion(local))
-            {
-                // Remote is newer or equal (server wins) - update local
-                remoteEntity.SyncState = SyncState.Synced;
-                await WithConnectionAsync(async () =>
+                    return true;
+                }
+                if (remoteEntity.SyncVersion >= GetEffectiveSyncVersion(local))
                 {
+                    // Remote is newer or equal (server wins) - update local
+                    remoteEntity.SyncState = SyncState.Synced;
                     await _db.UpdateAsync(remoteEntity);
                     await SyncVersionMetadataStore.UpsertAsync(
                         _db,
@@ -318,10 +318,13 @@ public class SyncableStore<T> : ISyncableStore<T> where T : SyncableEntity, new(
                         remoteEntity.Id,
                         remoteEntity.SyncVersion,
                         remoteEntity.SyncDeletedAt).ConfigureAwait(false);
-                }).ConfigureAwait(false);
+                    return true;
+                }
+                // else: local is newer - keep local, will push on next sync
+                return false;
+            }).ConfigureAwait(false);
+            if (applied)
                 EntityChanged?.Invoke(remoteEntity);
-            }
-            // else: local is newer - keep local, will push on next sync
         }
     }
 

@@ -72,6 +72,17 @@ public class DataStoreTests
     }
 
     [Fact]
+    public async Task SqliteDataStore_LetsTheAfterInitializeCallbackUseTheStore()
+    {
+        await using var store = new SqliteDataStore(Path.Combine(Device.TempFolder(), "data.db"));
+
+        var initialized = store.BeginInitialize(_ => store.GetKeyValue("core").SetAsync("seeded", "yes"));
+
+        Assert.Same(initialized, await Task.WhenAny(initialized, Task.Delay(TimeSpan.FromSeconds(10))));
+        Assert.Equal("yes", store.GetKeyValue("core").Get("seeded"));
+    }
+
+    [Fact]
     public async Task UserDataStoreFactory_GivesOneStorePerUserOnTheirDatabase()
     {
         var paths = new AppPaths(Device.TempFolder());

@@ -61,6 +61,35 @@ public class PreferenceAndAgentTests
     }
 
     [Fact]
+    public async Task OnAUiThread_ASetWhileTheFirstReadLoads_KeepsTheNewValue()
+    {
+        await using var device = new Device();
+        var accessor = device.Get<ISyncableDbContextAccessor>();
+        new SyncUserPreferenceStore(accessor).Set("alice", Theme, "light");
+        var gate = new TaskCompletionSource();
+        var preferences = new SyncUserPreferenceStore(new GatedAccessor(accessor, gate.Task));
+        var seen = new List<string?>();
+        preferences.Changed += (userId, slot) => { lock (seen) seen.Add(preferences.Get(userId, slot)); };
+
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new TestDispatcherSynchronizationContext());
+        try
+        {
+            preferences.Get("alice", Theme);
+            preferences.Set("alice", Theme, "dark");
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+        gate.SetResult();
+        await preferences.FlushPendingWritesAsync();
+
+        Assert.Equal("dark", preferences.Get("alice", Theme));
+        lock (seen) Assert.All(seen, value => Assert.Equal("dark", value));
+    }
+
+    [Fact]
     public async Task AgentDirectory_SavesListsGetsAndDeletesInTheUsersDatabase()
     {
         var fallback = new MemoryAgentDirectory();
@@ -103,6 +132,20 @@ public class PreferenceAndAgentTests
     }
 
     private sealed class TestDispatcherSynchronizationContext : SynchronizationContext;
+
+    /// <summary>Holds the user's database back until the test opens the gate.</summary>
+    private sealed class GatedAccessor(ISyncableDbContextAccessor inner, Task gate) : ISyncableDbContextAccessor
+    {
+        public SyncableDbContext? TryGetCurrent() => inner.TryGetCurrent();
+
+        public Task<SyncableDbContext?> GetCurrentAsync(CancellationToken ct = default) => inner.GetCurrentAsync(ct);
+
+        public async Task<SyncableDbContext?> GetForUserAsync(string userId, CancellationToken ct = default)
+        {
+            await gate;
+            return await inner.GetForUserAsync(userId, ct);
+        }
+    }
 
     /// <summary>The directory a host hands in for use without a user database.</summary>
     private sealed class MemoryAgentDirectory : INextUIAgentDirectory

@@ -78,6 +78,23 @@ public class StorageTests
     }
 
     [Fact]
+    public async Task ApplyRemoteChanges_NeverOverwritesALocalSaveOfTheSameIdMadeMeanwhile()
+    {
+        await using var device = new Device();
+        var store = await device.StoreAsync<Note>();
+        var hourAgo = new SyncVersion(DateTime.UtcNow.AddHours(-1).Ticks, 0, 1);
+        var remote = Enumerable.Range(0, 100).Select(i => new Note { Id = $"n{i}", Title = "remote", SyncVersion = hourAgo }).ToList();
+
+        // The saves queue on the store's lock while the remote rows go in, so they take turns.
+        var applying = store.ApplyRemoteChangesAsync(new ChangeSet<Note> { Items = remote });
+        foreach (var row in remote)
+            await store.SaveAsync(new Note { Id = row.Id, Title = "local" });
+        await applying;
+
+        Assert.All(await store.QueryAsync(), note => Assert.Equal("local", note.Title));
+    }
+
+    [Fact]
     public async Task Serializer_CarriesARowIntoAnotherDatabaseUnchanged()
     {
         await using var deviceA = new Device();
