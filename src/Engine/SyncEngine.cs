@@ -700,7 +700,10 @@ public class SyncEngine : ISyncEngine, IDisposable
         _timer?.Dispose();
         _debounceCts?.Cancel();
         _debounceCts?.Dispose();
-        _syncLock.Dispose();
+        // A run still holding the lock releases it when it ends, so the lock is disposed only
+        // while it is free.
+        if (_syncLock.Wait(0))
+            _syncLock.Dispose();
     }
     private const string DefaultNamespace = "_default";
     private const string RealtimePreemptionMessage = "Sync was canceled to let realtime tables run.";
