@@ -28,6 +28,8 @@ public class SyncStatusService : ISyncStatusService, ISyncPendingStatusReporter,
     private List<SyncEntityStatus> _entityStatusesCache = new();
     private SyncableDbContext? _subscribedDbContext;
     private bool _hasUnknownRemotePendingChanges;
+    /// <summary>Numbers each entity status refresh; only the latest one started stores its list.</summary>
+    private long _entityStatusesRefreshId;
 
     public event Action? StateChanged;
 
@@ -242,10 +244,12 @@ public class SyncStatusService : ISyncStatusService, ISyncPendingStatusReporter,
         var statuses = new List<SyncEntityStatus>();
         bool hasUnknownRemote;
         HashSet<string> remotePendingSnapshot;
+        long refreshId;
         // The remote state is copied under the lock so the lock is not held across the awaits in
         // the loop.
         lock (_stateGate)
         {
+            refreshId = ++_entityStatusesRefreshId;
             hasUnknownRemote = _hasUnknownRemotePendingChanges;
             remotePendingSnapshot = new HashSet<string>(_remotePendingTables, StringComparer.OrdinalIgnoreCase);
         }
@@ -288,10 +292,11 @@ public class SyncStatusService : ISyncStatusService, ISyncPendingStatusReporter,
         }
 
         // The whole list is replaced rather than changed in place. Readers copy it under the same
-        // lock.
+        // lock. A refresh that a later one overtook holds an older remote snapshot and is dropped.
         lock (_stateGate)
         {
-            _entityStatusesCache = statuses;
+            if (refreshId == _entityStatusesRefreshId)
+                _entityStatusesCache = statuses;
         }
     }
 
