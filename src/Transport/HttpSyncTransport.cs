@@ -123,7 +123,7 @@ public class HttpSyncTransport : ISyncTransport
 				dataServerRequest,
 				ct).ConfigureAwait(false);
 
-			var response = await _httpClient.SendAsync(msg, ct);
+			using var response = await _httpClient.SendAsync(msg, ct);
 			response.EnsureSuccessStatusCode();
 
 			var json = await response.Content.ReadAsStringAsync(ct);
@@ -151,7 +151,7 @@ public class HttpSyncTransport : ISyncTransport
 			var url = $"{baseUrl}/sync/status?userId={Uri.EscapeDataString(userId)}&ns={Uri.EscapeDataString(ns)}";
 			using var msg = await CreateRequestAsync(HttpMethod.Get, url, cancellationToken: ct).ConfigureAwait(false);
 
-			var response = await _httpClient.SendAsync(msg, ct);
+			using var response = await _httpClient.SendAsync(msg, ct);
 			response.EnsureSuccessStatusCode();
 
 			var json = await response.Content.ReadAsStringAsync(ct);
