@@ -14,7 +14,7 @@ namespace NextUI.Sync.Engine;
 /// <summary>
 /// 同步引擎（核心调度器）。
 /// 自动发现已注册的 Syncable 实体，逐实体调用 ISyncTransport（推送/拉取），
-/// 通过 SyncableStore<T> 读写数据。
+/// 通过 SyncableStore&lt;T&gt; 读写数据。
 /// </summary>
 public class SyncEngine : ISyncEngine, IDisposable
 {
@@ -138,7 +138,7 @@ public class SyncEngine : ISyncEngine, IDisposable
         try
         {
             IsSyncing = true;
-            SyncResult? earlyResult = null;
+            SyncResult? syncResult = null;
             // The run is published under the gate so RequestRealtimePreemption can see its kind
             // and cancel it.
             lock (_currentSyncGate)
@@ -157,7 +157,7 @@ public class SyncEngine : ISyncEngine, IDisposable
                 var dbContext = await _dbContextAccessor.GetCurrentAsync(operationToken);
                 if (dbContext == null)
                 {
-                    earlyResult = new SyncResult
+                    syncResult = new SyncResult
                     {
                         Success = false,
                         ErrorMessage = "No current user data store is available.",
@@ -165,7 +165,7 @@ public class SyncEngine : ISyncEngine, IDisposable
                     };
                     // Returning here still runs the finally blocks and releases the lock, but
                     // SyncCompleted is not raised for this case.
-                    return earlyResult;
+                    return syncResult;
                 }
 
                 var entityScopes = BuildEntityScopes(dbContext)
@@ -296,7 +296,7 @@ public class SyncEngine : ISyncEngine, IDisposable
                 {
                     LastSyncAt = now;
                 }
-                earlyResult = new SyncResult
+                syncResult = new SyncResult
                 {
                     Success = errors.Count == 0,
                     PushedCount = totalPushed,
@@ -310,7 +310,7 @@ public class SyncEngine : ISyncEngine, IDisposable
                 // Canceling the caller's token reports the exception message. Any other
                 // cancellation, such as realtime preemption of this run, reports the preemption
                 // message.
-                earlyResult = new SyncResult
+                syncResult = new SyncResult
                 {
                     Success = false,
                     ErrorMessage = ct.IsCancellationRequested ? ex.Message : RealtimePreemptionMessage,
@@ -319,7 +319,7 @@ public class SyncEngine : ISyncEngine, IDisposable
             }
             catch (Exception ex)
             {
-                earlyResult = new SyncResult
+                syncResult = new SyncResult
                 {
                     Success = false,
                     ErrorMessage = ex.Message,
@@ -344,8 +344,8 @@ public class SyncEngine : ISyncEngine, IDisposable
                 _syncLock.Release();
             }
 
-            SyncCompleted?.Invoke(earlyResult);
-            return earlyResult;
+            SyncCompleted?.Invoke(syncResult);
+            return syncResult;
         }
         finally
         {
@@ -405,15 +405,9 @@ public class SyncEngine : ISyncEngine, IDisposable
                 return;
             }
 
-            var cancellationTokenSource = _currentSyncCts;
-            if (cancellationTokenSource == null)
-            {
-                return;
-            }
-
             // The periodic or full pass may be blocked in transport IO. Cancellation
             // lets that lower-priority work release the single sync slot immediately.
-            cancellationTokenSource.Cancel();
+            _currentSyncCts?.Cancel();
         }
     }
 
