@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using NextUI.Core.Sync;
 using NextUI.Sync.Storage;
 
@@ -257,7 +258,7 @@ public class SyncStatusService : ISyncStatusService, ISyncPendingStatusReporter,
         foreach (var entityType in dbContext.RegisteredEntityTypes)
         {
             var tableName = SyncableSerializer.GetTableName(entityType);
-            var attr = System.Attribute.GetCustomAttribute(entityType, typeof(SyncableAttribute)) as SyncableAttribute;
+            var attr = entityType.GetCustomAttribute<SyncableAttribute>();
             // Entities without SyncableAttribute are reported as LastWriteWins.
             var strategy = attr?.Strategy ?? SyncStrategy.LastWriteWins;
 
