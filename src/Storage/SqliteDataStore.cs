@@ -54,7 +54,7 @@ public class SqliteDataStore : IUserDataStore, IAppDataStore
         _dbPath = dbPath;
         // Without a supplied clock, a randomly seeded hybrid logical clock is started from the
         // default version.
-        _syncClock = syncClock ?? HybridLogicalSyncClock.CreateRandom(default(SyncVersion));
+        _syncClock = syncClock ?? HybridLogicalSyncClock.CreateRandom();
     }
 
     // Register before calling InitializeAsync.

@@ -3,7 +3,6 @@ using System.Reflection;
 using SQLite;
 using NextUI.Core.Storage;
 using NextUI.Core.Sync;
-using NextUI.Identity;
 using NextUI.Sync.Clock;
 
 namespace NextUI.Sync.Storage;
@@ -137,16 +136,16 @@ public class SyncableStore<T> : ISyncableStore<T> where T : SyncableEntity, new(
 
             // One clock reading supplies both the deletion time and the version, so the
             // tombstone's time and version agree.
-            var now = _syncClock.NextLocalVersion();
-            existing.SyncDeletedAt = now.PhysicalTimeUtc;
-            ApplySyncVersion(existing, now);
+            var version = _syncClock.NextLocalVersion();
+            existing.SyncDeletedAt = version.PhysicalTimeUtc;
+            ApplySyncVersion(existing, version);
             existing.SyncState = SyncState.Pending;
             await _db.UpdateAsync(existing);
             await SyncVersionMetadataStore.UpsertAsync(
                 _db,
                 _entityTableName,
                 existing.Id,
-                now,
+                version,
                 existing.SyncDeletedAt).ConfigureAwait(false);
             // The row is kept as a tombstone rather than deleted.
             return existing;
