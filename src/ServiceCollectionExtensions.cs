@@ -55,9 +55,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton(options);
         // Tried first so an app-registered clock wins. The node value is drawn once per process
         // from 1 to int.MaxValue - 1, so it is never zero and always fits the uint cast.
-        services.TryAddSingleton<ISyncClock>(_ => new HybridLogicalSyncClock(
-            (uint)System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue),
-            default));
+        services.TryAddSingleton<ISyncClock>(_ => HybridLogicalSyncClock.CreateRandom());
 
         services.TryAddSingleton<IUserPreferenceSyncStore, SyncUserPreferenceStore>();
         // Only instance registrations are checked, so calling AddNextUISync more than once adds
@@ -249,7 +247,7 @@ public static class ServiceCollectionExtensions
             // The flush is passed only when the preference store also implements
             // IUserPreferenceSyncFlush, and is null otherwise.
             var preferenceFlush = sp.GetService<IUserPreferenceSyncStore>() as IUserPreferenceSyncFlush;
-            return new Services.SyncStatusService(orchestrator, userProvider, loggingService, accessor, preferenceFlush);
+            return new SyncStatusService(orchestrator, userProvider, loggingService, accessor, preferenceFlush);
         });
         // The status service is reused as the reporter when it implements the interface. Otherwise
         // calls go to a no-op that still honours cancellation.
@@ -257,7 +255,7 @@ public static class ServiceCollectionExtensions
             sp.GetRequiredService<ISyncStatusService>() as ISyncPendingStatusReporter
             ?? NoopSyncPendingStatusReporter.Instance);
         services.TryAddSingleton<ISyncRealtimeHintService>(sp =>
-            new Services.SyncRealtimeHintService(
+            new SyncRealtimeHintService(
                 sp.GetRequiredService<ISyncRealtimeHintTransport>(),
                 sp.GetRequiredService<ISyncEngine>(),
                 sp.GetRequiredService<SyncOptions>(),
@@ -292,7 +290,7 @@ public static class ServiceCollectionExtensions
     {
         // Validates the entity contract at registration, so an invalid type fails during startup
         // rather than at the first sync.
-        Storage.SyncContractValidator.ValidateEntityType<T>();
+        SyncContractValidator.ValidateEntityType<T>();
         services.AddSingleton(new SyncableEntityRegistration(typeof(T), syncNamespace));
         return services;
     }
